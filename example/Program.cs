@@ -21,7 +21,7 @@ var root = Directory.CreateTempSubdirectory("rolefix").FullName;
 mod.OnLoad(new ModContext { ModRootPath = root, GameVersion = "17.28.0", ApiVersion = 1 });
 
 var game = new GameState();
-game.Stock[LogisticsKind.ToolStock] = 5;
+game.Stock[LogisticsKind.MaterialStock] = 5;
 game.StageCosts["sawmill"] = 4;
 game.StageCosts["quarry"] = 3;
 game.Buildings.Add(new PlacedBuilding { Id = 1, DefId = "sawmill", Role = 6, FinishedRole = 1, BuildTime = 2f });
@@ -32,7 +32,7 @@ var hud = new HudController();
 for (int tick = 1; tick <= 3; tick++)
 {
     game.TickConstruction(1f);
-    Console.WriteLine($"tick {tick}: ToolStock {game.Stock[LogisticsKind.ToolStock]}");
+    Console.WriteLine($"tick {tick}: MaterialStock {game.Stock[LogisticsKind.MaterialStock]}");
     foreach (var b in game.Buildings)
     {
         hud.OnMapSelection(b);

@@ -216,7 +216,7 @@ internal static class Patches
                     int mat = _stageMaterialCost != null ? (int)_stageMaterialCost!.Invoke(__instance, new object[] { b })! : 0;
                     // A cost of zero or less consumes nothing. If there is not enough stock, the
                     // building stays stalled and is scanned again on the next tick.
-                    if (mat > 0 && !__instance.TryConsumeLogistics(LogisticsKind.ToolStock, mat)) continue; // 建材不够：别收
+                    if (mat > 0 && !__instance.TryConsumeLogistics(LogisticsKind.MaterialStock, mat)) continue; // 建材不够：别收
                     _completeConstruction!.Invoke(__instance, new object[] { b });
                     // HashSet.Add returns false for an Id that was already added, so each
                     // building's completion is logged once per session.

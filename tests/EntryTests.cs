@@ -28,7 +28,8 @@ public sealed class EntryTests : IDisposable
         var b = new PlacedBuilding { Id = id, DefId = "def" + id, Role = Builder, FinishedRole = finishedRole };
         game.Buildings.Add(b);
         game.StageCosts[b.DefId] = cost;
-        game.Stock[LogisticsKind.ToolStock] = stock;
+        game.Stock[LogisticsKind.MaterialStock] = stock;
+        game.Stock[LogisticsKind.ToolStock] = 9;
         return (game, b);
     }
 
@@ -65,7 +66,8 @@ public sealed class EntryTests : IDisposable
         var (game, b) = Site(10, 3, 4, 5);
         game.TickConstruction(1f);
         Assert.Equal(3, b.Role);
-        Assert.Equal(1, game.Stock[LogisticsKind.ToolStock]);
+        Assert.Equal(1, game.Stock[LogisticsKind.MaterialStock]);
+        Assert.Equal(9, game.Stock[LogisticsKind.ToolStock]);
         game.TickConstruction(1f);
         game.TickConstruction(1f);
         Assert.Single(LogText.Split('\n'), l => l.Contains("收尾完工 #10 "));
@@ -79,12 +81,12 @@ public sealed class EntryTests : IDisposable
         game.Buildings.Add(none);
         game.TickConstruction(1f);
         Assert.Equal(Builder, b.Role);
-        Assert.Equal(3, game.Stock[LogisticsKind.ToolStock]);
+        Assert.Equal(3, game.Stock[LogisticsKind.MaterialStock]);
 
-        game.Stock[LogisticsKind.ToolStock] = 4;
+        game.Stock[LogisticsKind.MaterialStock] = 4;
         game.TickConstruction(1f);
         Assert.Equal(3, b.Role);
-        Assert.Equal(0, game.Stock[LogisticsKind.ToolStock]);
+        Assert.Equal(0, game.Stock[LogisticsKind.MaterialStock]);
         Assert.True(none.IsComplete);
         Assert.Equal(Builder, none.Role);
     }

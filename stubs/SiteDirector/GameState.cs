@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace SiteDirector;
 
-public enum LogisticsKind { ToolStock }
+public enum LogisticsKind { ToolStock, MaterialStock }
 
 public sealed class PlacedBuilding
 {
