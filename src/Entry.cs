@@ -74,7 +74,7 @@ internal static class Hook
     {
         var asm = typeof(Entry).Assembly;
         // GetLoadContext can return null, so the default context is used as a fallback.
-        var ctx = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(asm) ?? System.Runtime.Loader.AssemblyLoadContext.Default;
+        var ctx = AssemblyLoadContext.GetLoadContext(asm) ?? AssemblyLoadContext.Default;
         // A missing resource throws. OnLoad catches it and logs it, and no patches are applied.
         using var s = asm.GetManifestResourceStream(ResourceName) ?? throw new InvalidOperationException("embedded 0Harmony.dll not found");
         ctx.LoadFromStream(s);
