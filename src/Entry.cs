@@ -91,7 +91,7 @@ internal static class Log
     /// <summary>
     /// If Root is null or empty, the log goes to the system temp directory.
     /// </summary>
-    private static string PathFile => Path.Combine(string.IsNullOrEmpty(Root) ? Path.GetTempPath() : Root, "rolefix.txt");
+    private static string FilePath => Path.Combine(string.IsNullOrEmpty(Root) ? Path.GetTempPath() : Root, "rolefix.txt");
     public static void Write(string line)
     {
         try
@@ -99,7 +99,7 @@ internal static class Log
             // The lock only serialises writers inside this process. Write failures are swallowed
             // so that logging can never break the game.
             lock (Gate)
-                File.AppendAllText(PathFile, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(FilePath, DateTime.Now.ToString("HH:mm:ss.fff") + " " + line + Environment.NewLine, Encoding.UTF8);
         }
         catch
         {
