@@ -213,7 +213,7 @@ internal static class Patches
                 {
                     // If StageMaterialCost was not found, mat is 0 and the building is completed
                     // without charging anything.
-                    int mat = _stageMaterialCost != null ? (int)_stageMaterialCost!.Invoke(__instance, new object[] { b })! : 0;
+                    int mat = _stageMaterialCost != null ? (int)_stageMaterialCost.Invoke(__instance, new object[] { b })! : 0;
                     // A cost of zero or less consumes nothing. If there is not enough stock, the
                     // building stays stalled and is scanned again on the next tick.
                     if (mat > 0 && !__instance.TryConsumeLogistics(LogisticsKind.MaterialStock, mat)) continue; // 建材不够：别收
